@@ -1,0 +1,25 @@
+using Newtonsoft.Json;
+
+namespace Alpha4;
+
+public class CommnadMessage
+{
+
+    [JsonProperty("command")]
+    public string? Command { get; set; }
+  
+    
+    [JsonProperty("peer_id")]
+    public string? PeerId { get; set; }
+
+    public CommnadMessage(string command = null, string peerId = null)
+    {
+        Command = command;
+        PeerId = peerId;
+    }
+
+    public override string ToString()
+    {
+        return JsonConvert.SerializeObject(this);
+    }
+}
