@@ -23,6 +23,8 @@ class Program
         });
 
         var builder = WebApplication.CreateBuilder(args);
+        UDPDiscovery.BroadcastAddress = builder.Configuration["BroadcastAddress"] ?? UDPDiscovery.BroadcastAddress;
+        UDPDiscovery.PeerId = builder.Configuration["PeerId"] ?? UDPDiscovery.PeerId;
         builder.Services.AddEndpointsApiExplorer();
         builder.Services.AddSwaggerGen();
 
@@ -48,5 +50,6 @@ class Program
         thread.Start();
 
         app.Run();
+        Environment.Exit(0);
     }
 }

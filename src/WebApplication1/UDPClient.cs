@@ -8,6 +8,7 @@ namespace Alpha4;
 public class UDPDiscovery
 {
     public static string PeerId { get; set; } = "jdoe-peer1";
+    public static string BroadcastAddress { get; set; } = "172.31.255.255";
     private static byte[] discoveryResponse;
 
     private static Byte[] discoveryBroadcast;
@@ -61,7 +62,7 @@ public class UDPDiscovery
             udpBroadcast.EnableBroadcast = true;
 
      
-                udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876)); //UPD broadcast
+                udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876)); //UPD broadcast
                 
 
             var thread = new Thread(() =>
@@ -101,7 +102,7 @@ public class UDPDiscovery
 
                             Console.WriteLine($"{discoveryBroadcast} Line 68");
                             udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length,
-                                new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876));
+                                new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
 
                             int threadCount = 10;
                             Thread[] threadArray = new Thread[threadCount];
