@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Alpha4;
 
@@ -69,6 +70,7 @@ public class UDPDiscovery
             {
                 StartServer();
             });
+            thread.Start();
 
             var timerStart = new System.Diagnostics.Stopwatch();
             timerStart.Start();
@@ -182,6 +184,18 @@ public class UDPDiscovery
 
             try
             {
+                var received = JObject.Parse(receivedMessage);
+                if ((string?)received["command"] == "new_message")
+                {
+                    var history = JsonConvert.DeserializeObject<MessagesResponse>(Messages.Value)!;
+                    history.Messages[(string)received["message_id"]!] = new Message
+                    {
+                        PeerId = (string)received["peer_id"]!,
+                        MessageContent = (string)received["message"]!
+                    };
+                    Messages.Value = JsonConvert.SerializeObject(history);
+                }
+
                 byte[] data = Encoding.ASCII.GetBytes(Messages.Value);
                 Console.WriteLine("**********TCP data sent status ok**********");
                 
@@ -243,21 +257,15 @@ public class UDPDiscovery
         foreach (var sendRemoteIpEndPoint in _ipEndPoints)
         {
             TcpClient client = new TcpClient();
-            client.Connect(sendRemoteIpEndPoint);
+            client.Connect(sendRemoteIpEndPoint.Address, 9876);
 
             using (NetworkStream stream = client.GetStream())
             {
-                byte[] buffer = new byte[1024];
-                int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-               
-                string receivedMessage = Encoding.ASCII.GetString(buffer, 0, bytesRead);
-                Console.WriteLine("Received: "+receivedMessage);
-                
                 long message_id = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 try
                 {
                     byte[] data = Encoding.ASCII.GetBytes(
-                        $"{{\"command\":\"new_message\",\"message_id\":\"{message_id}\",\"message\":{JsonConvert.ToString(message)}}}");
+                        $"{{\"command\":\"new_message\",\"message_id\":\"{message_id}\",\"peer_id\":\"{PeerId}\",\"message\":{JsonConvert.ToString(message)}}}");
                     Console.WriteLine("**********TCP data message asmith zprava jdoe**********");
                 
                     await stream.WriteAsync(data, 0, data.Length);
@@ -267,6 +275,12 @@ public class UDPDiscovery
                     Console.WriteLine(e);
                     throw;
                 }
+
+                byte[] buffer = new byte[1024];
+                int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
+               
+                string receivedMessage = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+                Console.WriteLine("Received: "+receivedMessage);
             }
         }
     }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text;
 
 namespace Alpha4.Tests;
 
@@ -24,8 +26,18 @@ public class Peer : IDisposable
         Process.OutputDataReceived += (_, e) => { lock (Output) Output.Add(e.Data ?? ""); };
         Process.BeginOutputReadLine();
         Process.StandardInput.WriteLine(mode);
-        WaitFor("Application started");
-        WaitFor(mode == "1" ? "Waiting for broadcast" : "TCP Server is running");
+        try
+        {
+            WaitFor("Application started");
+            WaitFor("TCP Server is running");
+            if (mode == "1")
+                WaitFor("Found: 1 Endpoints"); // its own hello, sent to 127.0.0.1
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
     }
 
     public void WaitFor(string text)
@@ -38,6 +50,15 @@ public class Peer : IDisposable
             Thread.Sleep(100);
         }
         throw new TimeoutException($"the peer never printed '{text}'");
+    }
+
+    // Sends one TCP message to the peer's port 9876 and returns its answer.
+    public static string SendTcp(string message)
+    {
+        using var client = new TcpClient("127.0.0.1", 9876);
+        var stream = client.GetStream();
+        stream.Write(Encoding.ASCII.GetBytes(message));
+        return new StreamReader(stream, Encoding.ASCII).ReadToEnd();
     }
 
     public void Dispose()

@@ -64,4 +64,56 @@ public class PeerTests
         Assert.Equal("ok", (string?)answer["status"]);
         Assert.Equal("alice-peer1", (string?)answer["peer_id"]);
     }
+
+    [Fact]
+    public async Task SendMessageReachesTheDiscoveredPeersItselfAmongThem()
+    {
+        using var peer = new Peer("1", "alice-peer1");
+
+        await peer.Http.PostAsync("/sendMessage?messageJson=hello%20bob", null);
+        for (var i = 0; i < 50 && !(await peer.Http.GetStringAsync("/messages")).Contains("hello bob"); i++)
+            await Task.Delay(100);
+
+        var message = ((JObject)JObject.Parse(await peer.Http.GetStringAsync("/messages"))["messages"]!).Properties().Single().Value;
+        Assert.Equal("alice-peer1", (string?)message["peerId"]);
+        Assert.Equal("hello bob", (string?)message["message"]);
+    }
+
+    [Fact]
+    public void AnAnswerToTheBroadcastBringsAHelloOverTcpAndTheHistory()
+    {
+        using var peer = new Peer("1");
+        Peer.SendTcp("{\"command\":\"new_message\",\"message_id\":\"m6\",\"peer_id\":\"bob-peer1\",\"message\":\"hi\"}");
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+
+        // after five seconds, the next hello that reaches the peer makes it read the answers to its broadcast
+        Thread.Sleep(5500);
+        var hello = Encoding.ASCII.GetBytes("{\"command\":\"hello\",\"peer_id\":\"bob-peer1\"}");
+        udp.Send(hello, hello.Length, new IPEndPoint(IPAddress.Loopback, 9876));
+
+        peer.WaitFor("TCP Hello Sent");
+        peer.WaitFor("{\"status\":\"ok\",\"messages\":{\"m6\"");
+    }
+
+    [Fact]
+    public void TcpHelloIsAnsweredWithTheHistory()
+    {
+        using var peer = new Peer("2");
+
+        var history = JObject.Parse(Peer.SendTcp("{\"command\":\"hello\",\"peer_id\":\"bob-peer1\"}"));
+        Assert.Equal("ok", (string?)history["status"]);
+        Assert.Empty((JObject)history["messages"]!);
+    }
+
+    [Fact]
+    public async Task ReceivedNewMessageIsListedByMessages()
+    {
+        using var peer = new Peer("2");
+
+        Peer.SendTcp("{\"command\":\"new_message\",\"message_id\":\"1700000000000\",\"peer_id\":\"bob-peer1\",\"message\":\"hi alice\"}");
+
+        var message = JObject.Parse(await peer.Http.GetStringAsync("/messages"))["messages"]!["1700000000000"]!;
+        Assert.Equal("bob-peer1", (string?)message["peerId"]);
+        Assert.Equal("hi alice", (string?)message["message"]);
+    }
 }
