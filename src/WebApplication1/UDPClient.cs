@@ -217,7 +217,7 @@ public class UDPDiscovery
         
         Console.WriteLine("Sending TCP Hello...");
 
-        TcpClient client = new TcpClient();
+        using TcpClient client = new TcpClient();
         
         try
         {
@@ -231,13 +231,13 @@ public class UDPDiscovery
 
                 await stream.WriteAsync(data, 0, data.Length);
 
-                byte[] buffer = new byte[1024];
-                int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-               
-                string receivedMessage = Encoding.ASCII.GetString(buffer, 0, bytesRead);
+                string receivedMessage = await new StreamReader(stream, Encoding.ASCII).ReadToEndAsync();
                 Console.WriteLine(receivedMessage);
 
-                Messages.Value = receivedMessage;
+                if (JsonConvert.DeserializeObject<MessagesResponse>(receivedMessage)?.Messages != null)
+                {
+                    Messages.Value = receivedMessage;
+                }
             }
 
         }
@@ -256,8 +256,16 @@ public class UDPDiscovery
         
         foreach (var sendRemoteIpEndPoint in _ipEndPoints)
         {
-            TcpClient client = new TcpClient();
-            client.Connect(sendRemoteIpEndPoint.Address, 9876);
+            using TcpClient client = new TcpClient();
+            try
+            {
+                client.Connect(sendRemoteIpEndPoint.Address, 9876);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
+                continue;
+            }
 
             using (NetworkStream stream = client.GetStream())
             {

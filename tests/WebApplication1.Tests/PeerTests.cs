@@ -80,10 +80,11 @@ public class PeerTests
     }
 
     [Fact]
-    public void AnAnswerToTheBroadcastBringsAHelloOverTcpAndTheHistory()
+    public async Task AnAnswerToTheBroadcastBringsAHelloOverTcpAndTheHistory()
     {
         using var peer = new Peer("1");
-        Peer.SendTcp("{\"command\":\"new_message\",\"message_id\":\"m6\",\"peer_id\":\"bob-peer1\",\"message\":\"hi\"}");
+        foreach (var id in new[] { "m6", "m7" }) // a history longer than 1024 bytes
+            Peer.SendTcp($"{{\"command\":\"new_message\",\"message_id\":\"{id}\",\"peer_id\":\"bob-peer1\",\"message\":\"{new string('x', 600)}\"}}");
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
 
         // after five seconds, the next hello that reaches the peer makes it read the answers to its broadcast
@@ -93,6 +94,8 @@ public class PeerTests
 
         peer.WaitFor("TCP Hello Sent");
         peer.WaitFor("{\"status\":\"ok\",\"messages\":{\"m6\"");
+        peer.WaitFor("TEST END TCP Hello");
+        Assert.Equal(2, ((JObject)JObject.Parse(await peer.Http.GetStringAsync("/messages"))["messages"]!).Count);
     }
 
     [Fact]
