@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace Alpha4;
 
-public class CommnadMessage
+public class CommandMessage
 {
 
     [JsonProperty("command")]
@@ -12,7 +12,7 @@ public class CommnadMessage
     [JsonProperty("peer_id")]
     public string? PeerId { get; set; }
 
-    public CommnadMessage(string command = null, string peerId = null)
+    public CommandMessage(string command = null, string peerId = null)
     {
         Command = command;
         PeerId = peerId;

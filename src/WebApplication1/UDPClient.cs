@@ -16,7 +16,7 @@ public class UDPDiscovery
     
     
     public static UDPDiscovery GetInstance(
-        CommnadMessage message = null)
+        CommandMessage message = null)
     {
         if (singletonInstance == null)
         {
