@@ -75,8 +75,6 @@ public class UDPDiscovery
             var timerStart = new System.Diagnostics.Stopwatch();
             timerStart.Start();
             
-            List<String> listOfIpAddresses = new List<string>();
-
             while (true)
             {
                 try
@@ -98,8 +96,6 @@ public class UDPDiscovery
 
                     if (timerStart.ElapsedMilliseconds > 5000)
                     {
-                        CancellationTokenSource cts = new CancellationTokenSource();
-                        cts.CancelAfter(TimeSpan.FromSeconds(5));
                         Console.WriteLine("--- Sending data to broadcast ---");
 
                             Console.WriteLine($"{discoveryBroadcast} Line 68");
