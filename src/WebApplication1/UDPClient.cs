@@ -135,7 +135,7 @@ public class UDPDiscovery
     private async Task waitForBroadcastResponses()
     {
 
-        IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876);
+        IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876);
         byte[] receivedBytes = udpBroadcast.Receive(ref ipEndPoint);
         
         Console.WriteLine($"Received on Status from {ipEndPoint} : {Encoding.ASCII.GetString(receivedBytes, 0, receivedBytes.Length)} Line 74");
